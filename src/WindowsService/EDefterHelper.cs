@@ -1,0 +1,31 @@
+using Newtonsoft.Json;
+using System;
+using System.IO.Compression;
+using System.Text;
+
+namespace SmartCardSignature.WindowsService
+{
+    class EDefterHelper
+    {
+        public string HandleEDefterSignature(EDefterFileModel eDefterServiceModel, string contentName)
+        {
+            var fileSource = eDefterServiceModel.EDefterUserDocumentModel.FileSource;
+            var fileName = eDefterServiceModel.EDefterUserDocumentModel.FileName;
+            var unzippedFileSource = new ZipHelper().UnzipFile(Convert.FromBase64String(fileSource));
+            var encodedString = new UTF8Encoding().GetString(unzippedFileSource);
+
+            var signedFile = new EDefterSigner(encodedString, contentName);
+            var signedEncodedXml = SmartCardManager.Instance.SignFile(signedFile);
+
+            var signedZippedXml = new ZipHelper().ZipFile(signedEncodedXml, fileName);
+
+            var result = new EDefterSignedFileModel()
+            {
+                FileSource = Convert.ToBase64String(signedZippedXml),
+                SignatureValue = signedFile.SignatureValue
+            };
+            var serializedResult = JsonConvert.SerializeObject(result);
+            return serializedResult;
+        }
+    }
+}
