@@ -1,7 +1,6 @@
 using System;
 using tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11;
 using tr.gov.tubitak.uekae.esya.api.imza.Arac;
-using System.Windows.Forms;
 using tr.gov.tubitak.uekae.esya.api.crypto.tester.satek;
 using tr.gov.tubitak.uekae.esya.api.imza.XAdES;
 using tr.gov.tubitak.uekae.esya.asn.esya;
