@@ -193,6 +193,25 @@ namespace SmartCardSignature
     }
 
     /// <summary>
+    /// RSA SHA-256: signs as EcdsaSha256SignatureDescription does, which reaches
+    /// SmartCardSigningKey.SignHash, and lets SignedXml verify with the certificate's RSA key.
+    /// </summary>
+    public class RsaSha256SignatureDescription : EcdsaSha256SignatureDescription
+    {
+        public RsaSha256SignatureDescription()
+        {
+            KeyAlgorithm = typeof(RSA).AssemblyQualifiedName;
+        }
+
+        public override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key)
+        {
+            var deformatter = new RSAPKCS1SignatureDeformatter(key);
+            deformatter.SetHashAlgorithm("SHA256");
+            return deformatter;
+        }
+    }
+
+    /// <summary>
     /// Maps the ECDSA SHA-256 method URI to a formatter that calls RSAPKCS1SignatureFormatter,
     /// which reaches SmartCardSigningKey.SignHash; verification is not offered.
     /// </summary>

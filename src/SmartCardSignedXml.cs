@@ -36,6 +36,9 @@ namespace SmartCardSignature
                     "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256");
                 CryptoConfig.AddAlgorithm(typeof(EcdsaSha384SignatureDescription),
                     "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha384");
+                // .NET Core's CryptoConfig does not map rsa-sha256, which RSA cards sign with.
+                CryptoConfig.AddAlgorithm(typeof(RsaSha256SignatureDescription),
+                    "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                 // Set last, so an exception during AddAlgorithm leaves the flag false and the next
                 // constructor tries again.
                 _algorithmsRegistered = true;
