@@ -618,6 +618,8 @@ namespace SmartCardSignature
 
         public void SelectCertificate(int index)
         {
+            CertificateId = index;
+            selectedCertificate = Certificates[index];
         }
 
         public void Reset()

@@ -101,5 +101,17 @@ namespace SmartCardSignature.Tests
             card.LoginAs(CardFixture.RsaName);
             Assert.Equal(HttpStatusCode.OK, card.Call("getcertificatedata").Status);
         }
+
+        [Fact]
+        public void SelectCertificateChoosesTheCertificateAtTheIndex()
+        {
+            var index = CardFixture.IndexOf(card.OpenCard(), CardFixture.EcName);
+            SmartCardManager.Instance.SelectCertificate(index);
+
+            var body = card.Call("getcertificatedata").Body;
+            Assert.Equal(index, body["CertificateId"].Value<int>());
+            var certificate = new X509Certificate2(Convert.FromBase64String(body["Certificate"].ToString()));
+            Assert.Equal(CardFixture.EcName, certificate.GetNameInfo(X509NameType.SimpleName, false));
+        }
     }
 }
