@@ -181,6 +181,9 @@ namespace SmartCardSignature
                 try
                 {
                     Log($"\nTrying to load PKCS#11 library: {pkcs11LibraryPath}");
+                    // A library loaded before without certificates is released, with its sessions.
+                    pkcs11Library?.Dispose();
+                    openSessions.Clear();
                     var factories = new Pkcs11InteropFactories();
 
                     // Try MultiThreaded first, then fall back to SingleThreaded.
@@ -568,7 +571,7 @@ namespace SmartCardSignature
             {
                 Log($"Login: Index={index}, PIN length={pin.Length}");
                 CertificateId = index;
-                selectedCertificate = Certificates[index];
+                selectedCertificate = (Certificates ?? new ObservableCollection<Certificate>())[index];
 
                 // A card may hold separate signing and authentication certificates;
                 // switch to the one eligible for signing.
@@ -619,13 +622,13 @@ namespace SmartCardSignature
         public void SelectCertificate(int index)
         {
             CertificateId = index;
-            selectedCertificate = Certificates[index];
+            selectedCertificate = (Certificates ?? new ObservableCollection<Certificate>())[index];
         }
 
         public void Reset()
         {
             Log("Reset called");
-            if (certificates == null)
+            if (certificates == null && pkcs11Library == null)
                 return;
 
             // Cleanup open sessions and library

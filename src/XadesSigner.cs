@@ -22,15 +22,15 @@ namespace SmartCardSignature
             }
             catch (WaitHandleCannotBeOpenedException)
             {
-                mutex = new Mutex(true, "EPlatform");
+                mutex = new Mutex(true, "EPlatform", out var createdNew);
+                if (!createdNew)
+                    mutex.WaitOne();
             }
             catch (AbandonedMutexException e)
             {
                 // An abandoned wait still grants ownership, so the lock is released and then
                 // awaited again.
-                if (e.Mutex != null)
-                    e.Mutex.ReleaseMutex();
-                mutex = Mutex.OpenExisting("EPlatform");
+                (e.Mutex ?? mutex).ReleaseMutex();
                 mutex.WaitOne();
             }
             signer = documentSigner;
@@ -62,6 +62,7 @@ namespace SmartCardSignature
                 // Must run on the thread that constructed this object; the finalizer path never
                 // releases the lock.
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
             disposed = true;
         }

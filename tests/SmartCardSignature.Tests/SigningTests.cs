@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 
@@ -101,6 +103,37 @@ namespace SmartCardSignature.Tests
             var certificate = card.LoginAs(CardFixture.RsaName);
             var doc = SignedDocument("signdefter", Ledger("defter"), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
             AssertVerifies(doc, (XmlElement)doc.DocumentElement.LastChild, certificate);
+        }
+
+        [Fact]
+        public void SigningAfterAnAbandonedLockLeavesTheLockFree()
+        {
+            card.LoginAs(CardFixture.RsaName);
+            var holder = new Mutex(false, "EPlatform");
+            // The thread ends holding the lock, so the next wait reports it abandoned.
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    holder.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
+            });
+            thread.Start();
+            thread.Join();
+
+            SignedDocument("signdefter", Ledger("defter"), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+            var free = Task.Run(() =>
+            {
+                var taken = holder.WaitOne(0);
+                if (taken)
+                    holder.ReleaseMutex();
+                return taken;
+            }).Result;
+            holder.Dispose();
+            Assert.True(free);
         }
 
         [Fact]
