@@ -10,7 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Xml;
 using Xunit;
 
@@ -125,13 +124,15 @@ namespace SmartCardSignature.Tests
             thread.Join();
 
             SignedDocument("signdefter", Ledger("defter"), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
-            var free = Task.Run(() =>
+            var free = false;
+            var check = new Thread(() =>
             {
-                var taken = holder.WaitOne(0);
-                if (taken)
+                free = holder.WaitOne(0);
+                if (free)
                     holder.ReleaseMutex();
-                return taken;
-            }).Result;
+            });
+            check.Start();
+            check.Join();
             holder.Dispose();
             Assert.True(free);
         }
