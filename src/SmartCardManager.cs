@@ -570,8 +570,7 @@ namespace SmartCardSignature
             try
             {
                 Log($"Login: Index={index}, PIN length={pin.Length}");
-                CertificateId = index;
-                selectedCertificate = (Certificates ?? new ObservableCollection<Certificate>())[index];
+                SelectCertificate(index);
 
                 // A card may hold separate signing and authentication certificates;
                 // switch to the one eligible for signing.
