@@ -46,7 +46,7 @@ namespace SmartCardSignature
           // Ignores the request context; the reply is always the names of every card type that
           // CardType.getCardTypes returns, in its order, serialized as an indented JSON string
           // array.
-          return (Func<HttpListenerContext, string>) (context => JsonConvert.SerializeObject((object) CardType.getCardTypes().Select<CardType, string>((Func<CardType, string>) (ct => ct.getName())), Newtonsoft.Json.Formatting.Indented));
+          return context => JsonConvert.SerializeObject(CardType.getCardTypes().Select(ct => ct.getName()), Formatting.Indented);
         }
       }
     }

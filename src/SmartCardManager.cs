@@ -321,7 +321,7 @@ namespace SmartCardSignature
                 if (ext is X509KeyUsageExtension kue)
                     return kue.KeyUsages;
             }
-            return System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.None;
+            return X509KeyUsageFlags.None;
         }
 
         /// <summary>True if the certificate has a KeyUsage extension.</summary>
@@ -340,7 +340,7 @@ namespace SmartCardSignature
         /// <summary>True if the certificate has the nonRepudiation key usage bit.</summary>
         public static bool HasNonRepudiation(X509Certificate2 cert)
         {
-            return (KeyUsageFlags(cert) & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.NonRepudiation) != 0;
+            return (KeyUsageFlags(cert) & X509KeyUsageFlags.NonRepudiation) != 0;
         }
 
         /// <summary>True if qcStatements extension (OID 1.3.6.1.5.5.7.1.3, RFC 3739) is present.</summary>
@@ -392,17 +392,17 @@ namespace SmartCardSignature
                 return false;
             var usage = KeyUsageFlags(cert);
             // Reject CA certs
-            if ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyCertSign) != 0 ||
-                (usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.CrlSign) != 0)
+            if ((usage & X509KeyUsageFlags.KeyCertSign) != 0 ||
+                (usage & X509KeyUsageFlags.CrlSign) != 0)
                 return false;
             // Accept contentCommitment (nonRepudiation)
-            if ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.NonRepudiation) != 0)
+            if ((usage & X509KeyUsageFlags.NonRepudiation) != 0)
                 return true;
             // Accept digitalSignature alone, but reject TLS-only certs (which may
             // declare digitalSignature as a side-effect of serverAuth/clientAuth EKU)
-            bool hasSig = (usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature) != 0;
-            bool hasEnc = ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment) != 0) ||
-                          ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DataEncipherment) != 0);
+            bool hasSig = (usage & X509KeyUsageFlags.DigitalSignature) != 0;
+            bool hasEnc = ((usage & X509KeyUsageFlags.KeyEncipherment) != 0) ||
+                          ((usage & X509KeyUsageFlags.DataEncipherment) != 0);
             if (hasSig && HasTlsAuthEku(cert))
                 return false;
             return hasSig && !hasEnc;
@@ -412,7 +412,7 @@ namespace SmartCardSignature
         public static string[] KeyUsageNames(X509Certificate2 cert)
         {
             var names = new[] { "digitalSignature", "nonRepudiation", "keyEncipherment", "dataEncipherment", "keyAgreement", "keyCertSign", "cRLSign", "encipherOnly", "decipherOnly" };
-            var flags = new[] { System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.NonRepudiation, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DataEncipherment, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyAgreement, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyCertSign, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.CrlSign, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.EncipherOnly, System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DecipherOnly };
+            var flags = new[] { X509KeyUsageFlags.DigitalSignature, X509KeyUsageFlags.NonRepudiation, X509KeyUsageFlags.KeyEncipherment, X509KeyUsageFlags.DataEncipherment, X509KeyUsageFlags.KeyAgreement, X509KeyUsageFlags.KeyCertSign, X509KeyUsageFlags.CrlSign, X509KeyUsageFlags.EncipherOnly, X509KeyUsageFlags.DecipherOnly };
             var usage = KeyUsageFlags(cert);
             var result = new List<string>();
             for (int i = 0; i < names.Length; i++)
@@ -425,17 +425,17 @@ namespace SmartCardSignature
         public static string PurposeLabel(X509Certificate2 cert)
         {
             var usage = KeyUsageFlags(cert);
-            if ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyCertSign) != 0 ||
-                (usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.CrlSign) != 0)
+            if ((usage & X509KeyUsageFlags.KeyCertSign) != 0 ||
+                (usage & X509KeyUsageFlags.CrlSign) != 0)
                 return "CA / Sertifika İmzalama";
             if (HasNonRepudiation(cert))
                 return IsQualified(cert) ? "Nitelikli İmza" : "İmza";
-            bool hasDS = (usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature) != 0;
+            bool hasDS = (usage & X509KeyUsageFlags.DigitalSignature) != 0;
             // churlish TLS certs that got digitalSignature should show as auth, not signature
             if (hasDS && HasTlsAuthEku(cert))
                 return "Kimlik Doğrulama";
-            bool hasEnc = ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment) != 0) ||
-                          ((usage & System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DataEncipherment) != 0);
+            bool hasEnc = ((usage & X509KeyUsageFlags.KeyEncipherment) != 0) ||
+                          ((usage & X509KeyUsageFlags.DataEncipherment) != 0);
             if (hasDS && !hasEnc)
                 return "İmza";
             if (hasEnc)
