@@ -238,14 +238,14 @@ namespace SmartCardSignature
                             var filteredSlotCertificateObjects = session.FindAllObjects(attributes);
                             Log($"Found {filteredSlotCertificateObjects.Count} certificate objects on token");
 
-                            foreach (var ch in filteredSlotCertificateObjects)
+                            foreach (var certificateHandle in filteredSlotCertificateObjects)
                             {
                                 try
                                 {
-                                    var ca = session.GetAttributeValue(ch, new List<CKA>() { CKA.CKA_VALUE });
-                                    var cb = ca[0].GetValueAsByteArray();
+                                    var valueAttributes = session.GetAttributeValue(certificateHandle, new List<CKA>() { CKA.CKA_VALUE });
+                                    var certificateValue = valueAttributes[0].GetValueAsByteArray();
 
-                                    X509Certificate2 cert = new X509Certificate2(cb);
+                                    X509Certificate2 cert = new X509Certificate2(certificateValue);
                                     Log($"Found certificate: {cert.Subject}");
 
                                     // Look for a private key matching this certificate
@@ -476,13 +476,13 @@ namespace SmartCardSignature
             Log($"  Looking for private key for: {cert.Subject}");
 
             // First, find the certificate object by its value
-            var allPrivateKeysAttributes = new List<IObjectAttribute>()
+            var certificateAttributes = new List<IObjectAttribute>()
             {
                 factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
                 factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, cert.RawData)
             };
 
-            var matchingObjects = session.FindAllObjects(allPrivateKeysAttributes);
+            var matchingObjects = session.FindAllObjects(certificateAttributes);
             Log($"    Found {matchingObjects.Count} matching certificate objects");
 
             if (matchingObjects.Count == 0)

@@ -12,17 +12,17 @@ namespace SmartCardSignature.WindowsService
             var fileSource = eDefterServiceModel.EDefterUserDocumentModel.FileSource;
             var fileName = eDefterServiceModel.EDefterUserDocumentModel.FileName;
             var unzippedFileSource = new ZipHelper().UnzipFile(Convert.FromBase64String(fileSource));
-            var encodedString = new UTF8Encoding().GetString(unzippedFileSource);
+            var xml = new UTF8Encoding().GetString(unzippedFileSource);
 
-            var signedFile = new EDefterSigner(encodedString, contentName);
-            var signedEncodedXml = SmartCardManager.Instance.SignFile(signedFile);
+            var signer = new EDefterSigner(xml, contentName);
+            var signedEncodedXml = SmartCardManager.Instance.SignFile(signer);
 
             var signedZippedXml = new ZipHelper().ZipFile(signedEncodedXml, fileName);
 
             var result = new EDefterSignedFileModel()
             {
                 FileSource = Convert.ToBase64String(signedZippedXml),
-                SignatureValue = signedFile.SignatureValue
+                SignatureValue = signer.SignatureValue
             };
             var serializedResult = JsonConvert.SerializeObject(result);
             return serializedResult;
