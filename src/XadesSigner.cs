@@ -38,9 +38,7 @@ namespace SmartCardSignature
 
         public byte[] Sign(X509Certificate2 cert, Func<byte[], byte[]> signCallback)
         {
-            var result = signer.CreateSign(cert, signCallback);
-
-            return result;
+            return signer.CreateSign(cert, signCallback);
         }
 
         public void Dispose()

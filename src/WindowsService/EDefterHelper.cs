@@ -24,8 +24,7 @@ namespace SmartCardSignature.WindowsService
                 FileSource = Convert.ToBase64String(signedZippedXml),
                 SignatureValue = signer.SignatureValue
             };
-            var serializedResult = JsonConvert.SerializeObject(result);
-            return serializedResult;
+            return JsonConvert.SerializeObject(result);
         }
     }
 }

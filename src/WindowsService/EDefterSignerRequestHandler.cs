@@ -34,9 +34,7 @@ namespace SmartCardSignature.WindowsService
             {
                 var content = stream.ReadToEnd();
                 var model = JsonConvert.DeserializeObject<EDefterFileModel>(content); 
-                EDefterHelper eDefterHelper = new EDefterHelper();
-                var signedZippedXml = eDefterHelper.HandleEDefterSignature(model, contentName);
-                return signedZippedXml;
+                return new EDefterHelper().HandleEDefterSignature(model, contentName);
             }
         }
     }
