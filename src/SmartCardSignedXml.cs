@@ -15,8 +15,8 @@ namespace SmartCardSignature
     public class SmartCardSignedXml : SignedXml
     {
         /// <summary>
-        /// Held but never invoked in the shown code; signing goes through SigningKey and the
-        /// SignatureDescription formatter.
+        /// Held but never invoked; signing goes through SigningKey and the SignatureDescription
+        /// formatter.
         /// </summary>
         private readonly Func<byte[], byte[]> _signCallback;
 
