@@ -92,8 +92,8 @@ namespace SmartCardSignature
         {
             try
             {
-                string p = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sign_debug.log");
-                System.IO.File.AppendAllText(p, $"[{DateTime.Now:HH:mm:ss.fff}] {message}{Environment.NewLine}");
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sign_debug.log");
+                File.AppendAllText(path, $"[{DateTime.Now:HH:mm:ss.fff}] {message}{Environment.NewLine}");
             }
             catch { /* debug logging never breaks signing */ }
         }

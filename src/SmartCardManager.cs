@@ -578,7 +578,7 @@ namespace SmartCardSignature
                 {
                     int altIndex = PickSignatureCertificateIndex();
                     if (altIndex < 0)
-                        throw new System.Exception("Kartta nitelikli imza için uygun (nonRepudiation/contentCommitment anahtar kullanımına sahip) sertifika bulunamadı. Seçilen sertifika yalnızca kimlik doğrulama/şifreleme içindir.");
+                        throw new Exception("Kartta nitelikli imza için uygun (nonRepudiation/contentCommitment anahtar kullanımına sahip) sertifika bulunamadı. Seçilen sertifika yalnızca kimlik doğrulama/şifreleme içindir.");
                     Log($"Seçilen sertifika (index {index}) nitelikli imza için uygun değil " +
                         $"(nonRepudiation yok). İmzalama sertifikasına geçildi: index {altIndex}.");
                     CertificateId = altIndex;
@@ -609,9 +609,9 @@ namespace SmartCardSignature
             catch (Pkcs11Exception pkcsEx)
             {
                 Log($"PKCS#11 Login failed: {pkcsEx.Message}");
-                throw new System.Exception($"PIN giriş hatası: {pkcsEx.Message}", pkcsEx);
+                throw new Exception($"PIN giriş hatası: {pkcsEx.Message}", pkcsEx);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log($"Login failed: {ex.Message}");
                 throw;
@@ -638,7 +638,7 @@ namespace SmartCardSignature
                     session.Logout();
                     session.CloseSession();
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                 }
             }
@@ -650,7 +650,7 @@ namespace SmartCardSignature
                 {
                     pkcs11Library.Dispose();
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                 }
                 pkcs11Library = null;
