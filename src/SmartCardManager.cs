@@ -581,8 +581,7 @@ namespace SmartCardSignature
                         throw new Exception("Kartta nitelikli imza için uygun (nonRepudiation/contentCommitment anahtar kullanımına sahip) sertifika bulunamadı. Seçilen sertifika yalnızca kimlik doğrulama/şifreleme içindir.");
                     Log($"Seçilen sertifika (index {index}) nitelikli imza için uygun değil " +
                         $"(nonRepudiation yok). İmzalama sertifikasına geçildi: index {altIndex}.");
-                    CertificateId = altIndex;
-                    selectedCertificate = Certificates[altIndex];
+                    SelectCertificate(altIndex);
                 }
 
                 // Standard PKCS#11 login with CKU_USER
